@@ -118,9 +118,10 @@ namespace Microsoft.Web.WebView2.Core
 
         internal Task<string> ExecuteScriptAsync(string javaScript) => Context.GetService<IEventLoop>()!.EnqueueAsync(_ =>
         {
-            var result = scripts.EvaluateScript(Context.Active!, javaScript, "text/javascript", null);
-            var engine = scripts.GetOrCreateJint(Context.Active!);
-            return new JsonSerializer(engine).Serialize(JsValue.FromObject(engine, result)).ToString();
+            // The result as JSON text, as WebView2 gives it: undefined, for which JSON.stringify has no text, is "null".
+            var literal = new JsonSerializer(scripts.GetOrCreateJint(Context.Active!)).Serialize(javaScript);
+            var json = (string)scripts.EvaluateScript(Context.Active!, "JSON.stringify(eval(" + literal + "))", "text/javascript", null);
+            return json == "undefined" ? "null" : json;
         }, TaskPriority.Normal);
     }
 }
