@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Web.WebView2, used off Windows: the Edge runtime is Windows-only and the real
 // control throws under Mono. A browser that draws nothing: the page's HTML and scripts run in AngleSharp.Js,
-// and only the members that src/split/Program.cs calls are here.
+// and only the members that src/ROptimizer/Program.cs calls are here.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
